@@ -59,12 +59,12 @@ namespace SecurityProg
         public int iCreateDevice(int nport, ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if(_device==null)return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.CreateDevice(nport, bytes, 1024);
+                int iRet = device.CreateDevice(nport, bytes, 1024);
                 if (iRet != 0)
                     error = from_byte_array(bytes);
                 else
@@ -79,12 +79,12 @@ namespace SecurityProg
         public int iCloseDevice(ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.CloseDevice(bytes, 1024);
+                int iRet = device.CloseDevice(bytes, 1024);
                 if (iRet != 0)
                     error = from_byte_array(bytes);
                 else
@@ -103,11 +103,11 @@ namespace SecurityProg
         public bool iIsCreateDevice()
         {
             IDevice device = _device;
+            if (device == null) return false;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return false;
-                int iRet = _device.IsCreateDevice();
+                int iRet = device.IsCreateDevice();
                 if (iRet < 0)
                     return false;
                 else
@@ -121,12 +121,12 @@ namespace SecurityProg
         public int iEnterInProgrammMode(ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.EnterInProgrammMode(bytes, 1024);
+                int iRet = device.EnterInProgrammMode(bytes, 1024);
                 if (iRet != 0)
                     error = from_byte_array(bytes);
                 else
@@ -141,11 +141,11 @@ namespace SecurityProg
         public int iGetSizeSector()
         {
             IDevice device = _device;
+            if (device == null) return 0;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return 0;
-                return _device.GetSizeSector();
+                return device.GetSizeSector();
             }
             finally 
             {
@@ -155,11 +155,11 @@ namespace SecurityProg
         public int iGetQuatitySectors()
         {
             IDevice device = _device;
+            if (device == null) return 0;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return 0;
-                return _device.GetQuantitySectors();
+                return device.GetQuantitySectors();
             }
             finally
             {
@@ -169,12 +169,12 @@ namespace SecurityProg
         public int iWriteSector(int nsector, byte[] data, ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.WriteSector(nsector, data, bytes, 1024);
+                int iRet = device.WriteSector(nsector, data, bytes, 1024);
                 if (iRet != 0)
                     error = from_byte_array(bytes);
                 else
@@ -189,12 +189,12 @@ namespace SecurityProg
         public int iVerification(int length_file, ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.Verification(length_file, bytes, 1024);
+                int iRet = device.Verification(length_file, bytes, 1024);
                 // Unlike the other wrappers, the message is decoded even on success, so error
                 // holds the device's text rather than "Ok!".
                 error = from_byte_array(bytes);
@@ -208,12 +208,12 @@ namespace SecurityProg
         public int iStartProgramm(ref string error)
         {
             IDevice device = _device;
+            if (device == null) return -1;
             Monitor.Enter(device);
             try
             {
-                if (_device == null) return -1;
                 byte[] bytes = new byte[1024];
-                int iRet = _device.StartProgramm(bytes, 1024);
+                int iRet = device.StartProgramm(bytes, 1024);
                 if (iRet != 0)
                     error = from_byte_array(bytes);
                 else
@@ -234,9 +234,10 @@ namespace SecurityProg
         public int FindDevice()
         {
             // The first port whose Description matches one of the two strings wins. _device is set
-            // as a side effect and is left null when the last port checked matches neither.
+            // once the pass has its answer: that port's device, or null when no port matches.
             ManagementObjectSearcher search = new ManagementObjectSearcher("select * from Win32_SerialPort");
             ManagementObjectCollection listPorts = search.Get();
+            IDevice device = null;
             foreach (ManagementBaseObject port in listPorts)
             {
                 // A port with a missing property or an unparsable number is skipped, and the
@@ -245,26 +246,29 @@ namespace SecurityProg
                 {
                     if (port["Description"].ToString() == "CardBase USB to UART")
                     {
-                        _device = new Device_CardBase();
+                        device = new Device_CardBase();
                     }
                     else if (port["Description"].ToString() == "VT USB Port")
                     {
-                        _device = new Device_Terminal();
+                        device = new Device_Terminal();
                     }
                     else
-                        _device = null;
-                    if (_device != null)
+                        device = null;
+                    if (device != null)
                     {
                         String desc = port["DeviceID"].ToString();
                         desc = desc.ToUpper();
                         // "COM5" becomes 5. Upper-casing first means a lower-case prefix is
                         // removed as well.
                         desc = desc.Replace("COM", "");
-                        return int.Parse(desc);
+                        int nport = int.Parse(desc);
+                        _device = device;
+                        return nport;
                     }
                 }
                 catch { }
             }
+            _device = null;
             return -1;
         }
         #endregion
@@ -453,9 +457,9 @@ namespace SecurityProg
                     _working_programm_thread = false;
                     return;
                 }
-                // Uses i1 before the increment. For the 1000-byte example it reports 0, 25 and 51
-                // after the three full sectors.
-                OnChangeStateProgrammingProc(100 * (i1 * size_sec) / _data_buffer.Length);
+                // Counts the sectors written so far. For the 1000-byte example it reports 25, 51 and
+                // 76 after the three full sectors.
+                OnChangeStateProgrammingProc(100 * ((i1 + 1) * size_sec) / _data_buffer.Length);
                 Thread.Sleep(0);
             }
             //запись последнего сектора и, если надо, добиваем остаток FF
