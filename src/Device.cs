@@ -536,16 +536,17 @@ namespace SecurityProg
         public bool StartProgrammingDevice(byte[] buffer)
         {
             // Returns true once the thread has started, not when programming succeeds. Returns
-            // false for null or while a run is still active.
-            if (buffer == null) return false;
+            // false for null, with no device found, or while a run is still active.
+            IDevice device = _device;
+            if (buffer == null || device == null) return false;
             if (!_working_programm_thread)
             {
                 // Чем отличаются порты для добавления 32 для керомата 0 для Chip!Terminal
-                _data_buffer = new byte[buffer.Length - _device.StartOffset];
+                _data_buffer = new byte[buffer.Length - device.StartOffset];
                 // Example: StartOffset 32 and a 1056-byte file leave 1024 bytes to write.
                 for (int i = 0; i < _data_buffer.Length; i++)
                 {
-                    _data_buffer[i] = buffer[i + _device.StartOffset];
+                    _data_buffer[i] = buffer[i + device.StartOffset];
                 }
                 _state_programming = 0;
                 _thread_programming = new Thread(new ThreadStart(ThreadProgrammingDevice));

@@ -102,10 +102,11 @@ namespace SecurityProg.Tests
         }
 
         [Fact]
-        public void AWrapperWithNoDeviceFoundReturnsMinusOne()
+        public void WithNoDeviceFoundAWrapperReturnsMinusOneAndProgrammingDoesNotStart()
         {
             string error = "";
             Assert.Equal(-1, _device.iWriteSector(0, new byte[288], ref error));
+            Assert.False(_device.StartProgrammingDevice(new byte[32 + 256]));
         }
 
         [Fact]
