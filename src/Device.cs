@@ -263,12 +263,16 @@ namespace SecurityProg
                         desc = desc.Replace("COM", "");
                         int nport = int.Parse(desc);
                         _device = device;
+                        listPorts.Dispose();
+                        search.Dispose();
                         return nport;
                     }
                 }
                 catch { }
             }
             _device = null;
+            listPorts.Dispose();
+            search.Dispose();
             return -1;
         }
         #endregion

@@ -6,9 +6,12 @@ using System.IO;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string query) { }
+
+        // ports.txt is closed within Get, so there is nothing left to release.
+        public void Dispose() { }
 
         public ManagementObjectCollection Get()
         {
@@ -36,7 +39,10 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : List<ManagementBaseObject> { }
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+    {
+        public void Dispose() { Clear(); }
+    }
 
     public class ManagementBaseObject
     {
