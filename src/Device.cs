@@ -314,8 +314,8 @@ namespace SecurityProg
         {
             if (!_working_thread_device_conect) return;
             _working_thread_device_conect = false;
-            // Waits until the search thread leaves the Running state after its current pass.
-            while (_tSeachDevice.ThreadState == ThreadState.Running)
+            // Waits until the search thread ends after its current pass.
+            while (_tSeachDevice.IsAlive)
                 Thread.Sleep(0);
         }
         #endregion
