@@ -435,7 +435,7 @@ namespace SecurityProg
 
             // The 32 bytes past the sector are never written and stay zero. They go out with every
             // WriteSector call, since the whole array is passed.
-            byte[] buffer_last_txr = new byte[size_usefull_data_in_sector + 32];
+            byte[] buffer_sector = new byte[size_usefull_data_in_sector + 32];
             //запись основных секторов
             _state_programming = 2;
             OnChangeStateProgrammingProc(0);
@@ -446,10 +446,10 @@ namespace SecurityProg
             {
                 for (int i2 = 0; i2 < size_usefull_data_in_sector; i2++)
                 {
-                    buffer_last_txr[i2] = _data_buffer[counter_byte_buffer];
+                    buffer_sector[i2] = _data_buffer[counter_byte_buffer];
                     counter_byte_buffer++;
                 }
-                iRet=iWriteSector(i1, buffer_last_txr, ref error_text);
+                iRet=iWriteSector(i1, buffer_sector, ref error_text);
                 if (iRet != 0)
                 {
                     OnSendErrorInfo(iRet, ref error_text);
@@ -473,14 +473,14 @@ namespace SecurityProg
                 // set to 0xFF below.
                 for (int i3 = 0; i3 < la_sec; i3++)
                 {
-                    buffer_last_txr[i3] = _data_buffer[counter_byte_buffer];
+                    buffer_sector[i3] = _data_buffer[counter_byte_buffer];
                     counter_byte_buffer++;
                 }
                 for (int i4 = la_sec; i4 < size_usefull_data_in_sector; i4++)
                 {
-                    buffer_last_txr[i4] = 0xFF;
+                    buffer_sector[i4] = 0xFF;
                 }
-                iRet = iWriteSector(i1, buffer_last_txr, ref error_text);
+                iRet = iWriteSector(i1, buffer_sector, ref error_text);
                 if (iRet != 0)
                 {
                     OnSendErrorInfo(iRet, ref error_text);
