@@ -256,12 +256,12 @@ namespace SecurityProg
                         device = null;
                     if (device != null)
                     {
-                        String desc = port["DeviceID"].ToString();
-                        desc = desc.ToUpper();
+                        String device_id = port["DeviceID"].ToString();
+                        device_id = device_id.ToUpper();
                         // "COM5" becomes 5. Upper-casing first means a lower-case prefix is
                         // removed as well.
-                        desc = desc.Replace("COM", "");
-                        int nport = int.Parse(desc);
+                        device_id = device_id.Replace("COM", "");
+                        int nport = int.Parse(device_id);
                         _device = device;
                         listPorts.Dispose();
                         search.Dispose();
